@@ -9,6 +9,45 @@ using System.Windows.Forms;
 // GARLAZA SSL 憑證自動更新工具 ── 單檔版
 
 namespace GarlaZa {
+    internal interface ILog {
+        void Info(string m);
+        void Warn(string m);
+        void Error(string m);
+    }
+
+    internal static class Program {
+        [STAThread]
+        static void Main(string[] args) {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm(args.Length > 0 ? args[0] : null));
+        }
+
+        public static string Help() {
+            return string.Join("\r\n", new[] {
+                MainForm.Title + " 使用說明",
+                "",
+                "本工具程式無連網功能：不會連線到任何網站或伺服器，私鑰不會被讀取、匯出或複製。請以系統管理員身分執行。",
+                "",
+                "① IIS 憑證繫結：開啟後會列出這台電腦所有 https 憑證繫結(http.sys)並對應到 IIS 站台。",
+                "    預設只勾選 IIS 的繫結，其他程式的繫結需要自行勾選。",
+                "    選取一筆繫結後按「複製下載網址」，到可上網的電腦開啟該網址，下載新憑證 zip 檔。",
+                "② 新憑證 zip 檔：按「選擇檔案…」選擇下載的 zip 檔或憑證檔，或按「選擇資料夾…」選擇放了 zip / 憑證檔的資料夾。",
+                "    每筆繫結會配對與目前憑證公開金鑰相同的新憑證，結果顯示在「新憑證狀態」欄位。",
+                "③ 開始更新：對勾選的繫結依序",
+                "    ・安裝缺少的中繼憑證到「中繼憑證授權單位」、缺少的根憑證到「受信任的根憑證授權單位」",
+                "    ・與新中繼憑證同名同金鑰的舊憑證從存放區移除；自簽的則移到「沒有信任的憑證」",
+                "    ・把新憑證加入存放區並關聯原本的私鑰",
+                "    ・把 http.sys 繫結與 IIS 站台設定(applicationHost.config)切換到新憑證；憑證不變的繫結重新套用",
+                "    ・驗證 Windows 組出的憑證鏈，任何一步失敗都會切回原本的設定",
+                "    不需要重新啟動 IIS，新的連線會立即使用新的憑證鏈。",
+                "",
+                "還原上次更新：更新前會把備份紀錄、被移動或移除的憑證與 IIS 設定檔備份到工具旁的 _backup 資料夾。",
+                "    按「還原上次更新」會依最新一份備份紀錄把繫結切回原本的憑證，並把移動或移除的憑證放回原處；",
+                "    新安裝的中繼憑證與新憑證仍保留在存放區。",
+            });
+        }
+    }
+
     // ════════════════════════════════════════════════════════════
     //  IIS applicationHost.config ── 透過 COM，完全不碰 WebAdministration module
     //

@@ -311,6 +311,25 @@ namespace GarlaZa
         }
     }
 
+    // 讀取 zip 檔裡的每個檔案(略過資料夾項目)：路徑 → 內容。
+    static class ZipReader
+    {
+        public static IEnumerable<KeyValuePair<string, byte[]>> Read(byte[] zip)
+        {
+            using (var a = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
+                foreach (var e in a.Entries)
+                {
+                    if (e.Name.Length == 0) continue;
+                    using (var s = e.Open())
+                    using (var m = new MemoryStream())
+                    {
+                        s.CopyTo(m);
+                        yield return new KeyValuePair<string, byte[]>(e.FullName, m.ToArray());
+                    }
+                }
+        }
+    }
+
     // 本機憑證存放區的 native 操作。
     static class CertStore
     {
