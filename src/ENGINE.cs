@@ -259,14 +259,23 @@ namespace GarlaZa
             // any binding points at it. Otherwise http.sys would hold a certificate it cannot sign
             // with. It is reattached to the key of the currently bound certificate, which has the
             // same public key.
-            foreach (var e in targets.Where(x => x.HashChange))
+            try
             {
-                if (CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint)) continue;
-                var label = CertSource.Cn(e.NewCert) + " (到期 " + e.NewCert.NotAfter.ToString("yyyy/MM/dd") + ")";
-                CertStore.AddWithKeyOf(e.B.StoreName, e.NewCert, e.B.Hash, label);
-                if (!CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint))
-                    throw new InvalidOperationException("新憑證加入後無法取用私鑰，未變更任何繫結(" + e.NewCert.Thumbprint + ")");
-                log.Info("已加入新憑證並關聯原本的私鑰：" + label + "，指紋 " + e.NewCert.Thumbprint);
+                foreach (var e in targets.Where(x => x.HashChange))
+                {
+                    if (CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint)) continue;
+                    var label = CertSource.Cn(e.NewCert) + " (到期 " + e.NewCert.NotAfter.ToString("yyyy/MM/dd") + ")";
+                    CertStore.AddWithKeyOf(e.B.StoreName, e.NewCert, e.B.Hash, label);
+                    if (!CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint))
+                        throw new InvalidOperationException("新憑證加入後無法取用私鑰，未變更任何繫結(" + e.NewCert.Thumbprint + ")");
+                    log.Info("已加入新憑證並關聯原本的私鑰：" + label + "，指紋 " + e.NewCert.Thumbprint);
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error("加入新憑證失敗：" + ex.Message + "。正在復原…");
+                UndoFixes(fixed0, log);
+                throw;
             }
 
             // Only hash-switched bindings are tracked, because only those need their thumbprint

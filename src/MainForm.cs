@@ -401,7 +401,7 @@ namespace GarlaZa
 				Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
 				Dock = DockStyle.Fill, Text = Program.Help(), BackColor = SystemColors.Window,
 			});
-			f.ShowDialog(this);
+			using (f) f.ShowDialog(this);
 		}
 
 		/// <summary>
@@ -465,7 +465,9 @@ namespace GarlaZa
 		private void SetStatus(bool ok, string text)
 		{
 			status.ForeColor = ok ? Color.FromArgb(0x2E, 0x7D, 0x32) : Color.FromArgb(0xC6, 0x28, 0x28);
+			var old = status.Font;
 			status.Font = new Font(baseFont, ok ? FontStyle.Regular : FontStyle.Bold);
+			if (old != status.Parent.Font) old.Dispose();
 			status.Text = text;
 		}
 

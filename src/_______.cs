@@ -95,11 +95,13 @@ namespace GarlaZa
                 // read.
                 try { r.Add(new X509Certificate2(B64(m.Groups[1].Value))); }
                 catch (CryptographicException) { }
+                catch (FormatException) { }
             }
             foreach (Match m in PemP7.Matches(s))
             {
                 any = true;
-                r.AddRange(Collection(B64(m.Groups[1].Value)));
+                try { r.AddRange(Collection(B64(m.Groups[1].Value))); }
+                catch (FormatException) { }
             }
             // Raw DER is tried only when no PEM block was found and the data begins with 0x30, the
             // ASN.1 SEQUENCE tag.
