@@ -235,14 +235,14 @@ namespace GarlaZa
 
             // Holds only the fixes that fully succeeded, so the undo touches nothing that was
             // never changed.
-            var fixed0 = new List<StoreFix>();
+            var appliedFixes = new List<StoreFix>();
             try
             {
                 foreach (var f in repl)
                 {
                     if (f.Untrust) CertStore.Add("Disallowed", f.Cert);
                     CertStore.Remove(f.Store, f.Cert.Thumbprint);
-                    fixed0.Add(f);
+                    appliedFixes.Add(f);
                     log.Info(f.Untrust
                         ? "已將自簽憑證「" + CertSource.Cn(f.Cert) + "」(到期 " + CertSource.Date(f.Cert.NotAfter) + ")從「" + StoreFix.StoreLabel(f.Store) + "」移到「沒有信任的憑證」"
                         : "已從「" + StoreFix.StoreLabel(f.Store) + "」移除舊憑證「" + CertSource.Cn(f.Cert) + "」(簽發者 " + CertSource.IssuerCn(f.Cert) + "，到期 " + CertSource.Date(f.Cert.NotAfter) + ")");
@@ -251,7 +251,7 @@ namespace GarlaZa
             catch (Exception ex)
             {
                 log.Error("調整存放區失敗：" + ex.Message + "。正在復原…");
-                UndoFixes(fixed0, log);
+                UndoFixes(appliedFixes, log);
                 throw;
             }
 
@@ -274,7 +274,7 @@ namespace GarlaZa
             catch (Exception ex)
             {
                 log.Error("加入新憑證失敗：" + ex.Message + "。正在復原…");
-                UndoFixes(fixed0, log);
+                UndoFixes(appliedFixes, log);
                 throw;
             }
 
@@ -316,7 +316,7 @@ namespace GarlaZa
                 catch (Exception ex2) { log.Error("IIS 站台設定切回失敗：" + ex2.Message); }
                 // Store fixes are undone after the bindings, which is the reverse of the order
                 // they were applied in.
-                UndoFixes(fixed0, log);
+                UndoFixes(appliedFixes, log);
                 foreach (var e in targets.Where(x => !x.HashChange))
                 {
                     try { HttpSys.Recreate(e.B); }

@@ -230,15 +230,15 @@ namespace GarlaZa
 			t.Controls.Add(actions, 1, 5);
 			t.SetColumnSpan(actions, 2);
 
-			var logBox3 = new GroupBox { Text = "執行紀錄", Dock = DockStyle.Fill };
+			var logGroup = new GroupBox { Text = "執行紀錄", Dock = DockStyle.Fill };
 			logBox.Multiline = true;
 			logBox.ReadOnly = true;
 			logBox.ScrollBars = ScrollBars.Vertical;
 			logBox.Dock = DockStyle.Fill;
 			logBox.BackColor = SystemColors.Window;
-			logBox3.Controls.Add(logBox);
-			t.Controls.Add(logBox3, 0, 6);
-			t.SetColumnSpan(logBox3, 3);
+			logGroup.Controls.Add(logBox);
+			t.Controls.Add(logGroup, 0, 6);
+			t.SetColumnSpan(logGroup, 3);
 			// Rows 2–5 (URL bar, zip picker, hint, actions) size to content. The last row, the
 			// log, takes the remaining height.
 			for (int rw = 2; rw <= 5; rw++) t.RowStyles.Add(new RowStyle(SizeType.AutoSize));

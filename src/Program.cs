@@ -69,8 +69,8 @@ namespace GarlaZa {
 
             int count = Convert.ToInt32(sites.Count);
             for (int i = 0; i < count; i++) {
-                dynamic site  = At(sites, i);
-                string  site0 = Convert.ToString(site.GetPropertyByName("name").Value);
+                dynamic site     = At(sites, i);
+                string  siteName = Convert.ToString(site.GetPropertyByName("name").Value);
 
                 dynamic bindings = At(site.ChildElements, "bindings").Collection;
                 int bc = Convert.ToInt32(bindings.Count);
@@ -79,7 +79,7 @@ namespace GarlaZa {
                     if (!string.Equals(Convert.ToString(b.GetPropertyByName("protocol").Value),
                                        "https", StringComparison.OrdinalIgnoreCase)) continue;
 
-                    var ib   = new IisBinding { Site = site0 };
+                    var ib   = new IisBinding { Site = siteName };
                     ib.Info  = Convert.ToString(b.GetPropertyByName("bindingInformation").Value);
                     // Missing sslFlags or certificateHash leaves the default on the binding rather
                     // than dropping it from the list.
