@@ -605,7 +605,7 @@ namespace GarlaZa
 
     sealed class Entry
     {
-        public SslBinding B;
+        public SslBinding Binding;
         public string Label;
         public X509Certificate2 Current;
         public string Error;
@@ -628,7 +628,7 @@ namespace GarlaZa
         {
             // Thumbprint hex is compared case-insensitively because the binding hash may be stored
             // in a different case.
-            get { return NewCert != null && !NewCert.Thumbprint.Equals(B.Hash, StringComparison.OrdinalIgnoreCase); }
+            get { return NewCert != null && !NewCert.Thumbprint.Equals(Binding.Hash, StringComparison.OrdinalIgnoreCase); }
         }
     }
 

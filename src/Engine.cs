@@ -57,7 +57,7 @@ namespace GarlaZa
                 {
                     iisExpress++; continue;
                 }
-                var item = new Entry { B = b };
+                var item = new Entry { Binding = b };
                 var sites = new List<string>();
                 if (iisBindings != null) foreach (var ib in iisBindings)
                 {
@@ -112,10 +112,10 @@ namespace GarlaZa
                 // One clock reading is used for the pick and for the log. The expiry and
                 // not-yet-valid checks below read the clock again.
                 var pick = CertSource.Pick(cands, DateTime.Now);
-                if (cands.Count > 1) log.Info(item.B.Key + "：" + src.DescribeCandidates(cands, pick, DateTime.Now));
+                if (cands.Count > 1) log.Info(item.Binding.Key + "：" + src.DescribeCandidates(cands, pick, DateTime.Now));
                 // An expired match is refused, but one that is not yet valid only gets a warning
                 // below.
-                if (pick.NotAfter < DateTime.Now) { item.Note = "新憑證已過期"; log.Error(item.B.Key + "：相符的憑證 " + CertSource.Describe(pick) + " 已經過期，不予更新"); continue; }
+                if (pick.NotAfter < DateTime.Now) { item.Note = "新憑證已過期"; log.Error(item.Binding.Key + "：相符的憑證 " + CertSource.Describe(pick) + " 已經過期，不予更新"); continue; }
 
                 X509Certificate2 root;
                 item.Inter = src.Intermediates(pick, out root);
@@ -132,14 +132,14 @@ namespace GarlaZa
                 if (!item.HashChange && item.MissingInter.Count == 0 && !item.RootMissing && item.Fixes.Count == 0)
                 {
                     item.UpToDate = true; item.Note = "已是最新";
-                    log.Info(item.B.Key + "：已經使用新憑證，中繼憑證也都已安裝，不需要更新");
+                    log.Info(item.Binding.Key + "：已經使用新憑證，中繼憑證也都已安裝，不需要更新");
                     continue;
                 }
 
                 item.Note = (item.HashChange ? "公鑰相符(伺服器憑證 + " + item.Inter.Count + " 張中繼憑證)" : "已使用新憑證，但 IIS 送出的憑證鏈不完整")
                     + (item.Fixes.Count > 0 ? "，需處理 Apple 裝置相容性" : "");
                 var sb = new StringBuilder();
-                sb.AppendLine(item.B.Key + "：配對成功 ← " + src.Origin[pick.Thumbprint]);
+                sb.AppendLine(item.Binding.Key + "：配對成功 ← " + src.Origin[pick.Thumbprint]);
                 sb.AppendLine("    新憑證：" + CertSource.Describe(pick));
                 var names = CertSource.DnsNames(pick);
                 sb.AppendLine("    網域：" + (names.Count == 0 ? "(無)" : string.Join("、", names.Take(8).ToArray()) + (names.Count > 8 ? "…共 " + names.Count + " 個" : "")));
@@ -147,10 +147,10 @@ namespace GarlaZa
                     sb.AppendLine("    中繼憑證 " + (i + 1) + "：" + CertSource.Cn(item.Inter[i])
                         + "(簽發者 " + CertSource.IssuerCn(item.Inter[i]) + ")" + (item.MissingInter.Contains(item.Inter[i]) ? "　← 尚未安裝" : "　← 已安裝"));
                 log.Info(sb.ToString().TrimEnd());
-                if (root == null) log.Warn(item.B.Key + "：檔案裡沒有根憑證，無法確認鏈是否完整");
-                else if (item.RootMissing) log.Warn(item.B.Key + "：這台電腦還沒有根憑證 " + CertSource.Cn(root) + "，更新時會一併安裝到「受信任的根憑證授權單位」");
-                if (pick.NotBefore > DateTime.Now) log.Warn(item.B.Key + "：新憑證尚未生效(生效日 " + pick.NotBefore.ToString("yyyy/MM/dd HH:mm") + ")");
-                foreach (var f in item.Fixes) log.Warn(item.B.Key + "：" + f.Describe());
+                if (root == null) log.Warn(item.Binding.Key + "：檔案裡沒有根憑證，無法確認鏈是否完整");
+                else if (item.RootMissing) log.Warn(item.Binding.Key + "：這台電腦還沒有根憑證 " + CertSource.Cn(root) + "，更新時會一併安裝到「受信任的根憑證授權單位」");
+                if (pick.NotBefore > DateTime.Now) log.Warn(item.Binding.Key + "：新憑證尚未生效(生效日 " + pick.NotBefore.ToString("yyyy/MM/dd HH:mm") + ")");
+                foreach (var f in item.Fixes) log.Warn(item.Binding.Key + "：" + f.Describe());
             }
         }
 
@@ -202,9 +202,9 @@ namespace GarlaZa
             // then new thumbprint last, refresh has 7, and untrust or remove has 4. Keep fields
             // free of the pipe character.
             foreach (var e in targets.Where(x => x.HashChange))
-                rb.AppendLine(string.Join("|", new[] { "binding", e.B.Sni ? "sni" : "ip", e.B.Key, e.B.Host ?? "", HttpSys.Hex(e.B.SockAddr), e.B.StoreName, e.B.Hash, e.NewCert.Thumbprint }));
+                rb.AppendLine(string.Join("|", new[] { "binding", e.Binding.Sni ? "sni" : "ip", e.Binding.Key, e.Binding.Host ?? "", HttpSys.Hex(e.Binding.SockAddr), e.Binding.StoreName, e.Binding.Hash, e.NewCert.Thumbprint }));
             foreach (var e in targets.Where(x => !x.HashChange))
-                rb.AppendLine(string.Join("|", new[] { "refresh", e.B.Sni ? "sni" : "ip", e.B.Key, e.B.Host ?? "", HttpSys.Hex(e.B.SockAddr), e.B.StoreName, e.B.Hash }));
+                rb.AppendLine(string.Join("|", new[] { "refresh", e.Binding.Sni ? "sni" : "ip", e.Binding.Key, e.Binding.Host ?? "", HttpSys.Hex(e.Binding.SockAddr), e.Binding.StoreName, e.Binding.Hash }));
 
             string bak;
             // Several bindings can share one intermediate and so report the same conflict. f.Key
@@ -263,10 +263,10 @@ namespace GarlaZa
             {
                 foreach (var e in targets.Where(x => x.HashChange))
                 {
-                    if (CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint)) continue;
+                    if (CertStore.PrivateKeyUsable(e.Binding.StoreName, e.NewCert.Thumbprint)) continue;
                     var label = CertSource.Cn(e.NewCert) + " (到期 " + e.NewCert.NotAfter.ToString("yyyy/MM/dd") + ")";
-                    CertStore.AddWithKeyOf(e.B.StoreName, e.NewCert, e.B.Hash, label);
-                    if (!CertStore.PrivateKeyUsable(e.B.StoreName, e.NewCert.Thumbprint))
+                    CertStore.AddWithKeyOf(e.Binding.StoreName, e.NewCert, e.Binding.Hash, label);
+                    if (!CertStore.PrivateKeyUsable(e.Binding.StoreName, e.NewCert.Thumbprint))
                         throw new InvalidOperationException("新憑證加入後無法取用私鑰，未變更任何繫結(" + e.NewCert.Thumbprint + ")");
                     log.Info("已加入新憑證並關聯原本的私鑰：" + label + "，指紋 " + e.NewCert.Thumbprint);
                 }
@@ -285,19 +285,19 @@ namespace GarlaZa
             {
                 foreach (var e in targets.Where(x => x.HashChange))
                 {
-                    HttpSys.SetHash(e.B, e.NewCert.Thumbprint);
+                    HttpSys.SetHash(e.Binding, e.NewCert.Thumbprint);
                     switched.Add(e);
-                    log.Info(e.B.Key + "：http.sys 繫結已切換到新憑證");
+                    log.Info(e.Binding.Key + "：http.sys 繫結已切換到新憑證");
                 }
                 foreach (var e in targets.Where(x => !x.HashChange))
                 {
-                    HttpSys.Recreate(e.B);
-                    log.Info(e.B.Key + "：http.sys 繫結已重新套用(憑證不變，改送完整憑證鏈)");
+                    HttpSys.Recreate(e.Binding);
+                    log.Info(e.Binding.Key + "：http.sys 繫結已重新套用(憑證不變，改送完整憑證鏈)");
                 }
                 // applicationHost.config is updated after http.sys so IIS keeps the same
                 // thumbprint if it later rewrites the binding. The tuples are key, old hash and
                 // new hash.
-                UpdateIis(switched.Select(x => Tuple.Create(x.B.Key, x.B.Hash, x.NewCert.Thumbprint)), log);
+                UpdateIis(switched.Select(x => Tuple.Create(x.Binding.Key, x.Binding.Hash, x.NewCert.Thumbprint)), log);
                 // Verify runs inside the try, so a chain that Windows builds differently from what
                 // is expected also rolls everything back.
                 Verify(targets, log);
@@ -307,20 +307,20 @@ namespace GarlaZa
                 log.Error("更新失敗：" + ex.Message + "。正在切回原本的設定…");
                 foreach (var e in switched)
                 {
-                    try { HttpSys.SetHash(e.B, e.B.Hash); log.Info(e.B.Key + "：已切回原本的憑證"); }
-                    catch (Exception ex2) { log.Error(e.B.Key + "：切回失敗：" + ex2.Message); }
+                    try { HttpSys.SetHash(e.Binding, e.Binding.Hash); log.Info(e.Binding.Key + "：已切回原本的憑證"); }
+                    catch (Exception ex2) { log.Error(e.Binding.Key + "：切回失敗：" + ex2.Message); }
                 }
                 // Same call with old and new swapped, so the config maps the new thumbprint back
                 // to the old one.
-                try { UpdateIis(switched.Select(x => Tuple.Create(x.B.Key, x.NewCert.Thumbprint, x.B.Hash)), log); }
+                try { UpdateIis(switched.Select(x => Tuple.Create(x.Binding.Key, x.NewCert.Thumbprint, x.Binding.Hash)), log); }
                 catch (Exception ex2) { log.Error("IIS 站台設定切回失敗：" + ex2.Message); }
                 // Store fixes are undone after the bindings, which is the reverse of the order
                 // they were applied in.
                 UndoFixes(appliedFixes, log);
                 foreach (var e in targets.Where(x => !x.HashChange))
                 {
-                    try { HttpSys.Recreate(e.B); }
-                    catch (Exception ex2) { log.Error(e.B.Key + "：重新套用繫結失敗：" + ex2.Message); }
+                    try { HttpSys.Recreate(e.Binding); }
+                    catch (Exception ex2) { log.Error(e.Binding.Key + "：重新套用繫結失敗：" + ex2.Message); }
                 }
                 // Each rollback step has its own catch, so one failure does not stop the rest. The
                 // original exception is then rethrown to the caller.
@@ -397,12 +397,12 @@ namespace GarlaZa
             var live = HttpSys.List();
             foreach (var e in todo)
             {
-                var b = live.FirstOrDefault(x => x.Key.Equals(e.B.Key, StringComparison.OrdinalIgnoreCase));
-                if (b == null) throw new InvalidOperationException(e.B.Key + " 更新後找不到 http.sys 繫結");
+                var b = live.FirstOrDefault(x => x.Key.Equals(e.Binding.Key, StringComparison.OrdinalIgnoreCase));
+                if (b == null) throw new InvalidOperationException(e.Binding.Key + " 更新後找不到 http.sys 繫結");
                 if (!b.Hash.Equals(e.NewCert.Thumbprint, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException(e.B.Key + " 更新後的憑證指紋不符(" + b.Hash + ")");
+                    throw new InvalidOperationException(e.Binding.Key + " 更新後的憑證指紋不符(" + b.Hash + ")");
                 if (!CertStore.PrivateKeyUsable(b.StoreName, b.Hash))
-                    throw new InvalidOperationException(e.B.Key + " 更新後無法取用新憑證的私鑰");
+                    throw new InvalidOperationException(e.Binding.Key + " 更新後無法取用新憑證的私鑰");
                 var cert = CertStore.Find(b.StoreName, b.Hash);
                 bool trusted;
                 var chain = CertStore.BuildChain(cert, out trusted);
@@ -414,19 +414,19 @@ namespace GarlaZa
                 {
                     var want = e.Inter[i];
                     if (chain.Count <= i + 1)
-                        throw new InvalidOperationException(e.B.Key + " 更新後 Windows 組出的憑證鏈不完整，缺少「" + CertSource.Cn(want) + "」(簽發者 " + CertSource.IssuerCn(want) + ")。目前的鏈：" + path);
+                        throw new InvalidOperationException(e.Binding.Key + " 更新後 Windows 組出的憑證鏈不完整，缺少「" + CertSource.Cn(want) + "」(簽發者 " + CertSource.IssuerCn(want) + ")。目前的鏈：" + path);
                     var got = chain[i + 1];
                     if (!got.Thumbprint.Equals(want.Thumbprint, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidOperationException(e.B.Key + " 更新後 Windows 在第 " + (i + 2) + " 層選用了「" + CertSource.Cn(got) + "」(簽發者 " + CertSource.IssuerCn(got)
+                        throw new InvalidOperationException(e.Binding.Key + " 更新後 Windows 在第 " + (i + 2) + " 層選用了「" + CertSource.Cn(got) + "」(簽發者 " + CertSource.IssuerCn(got)
                             + "，到期 " + CertSource.Date(got.NotAfter) + "，指紋 " + got.Thumbprint + ")，而不是新的「" + CertSource.Cn(want) + "」(簽發者 " + CertSource.IssuerCn(want)
                             + ")，IIS 會送出不完整或舊的憑證鏈。"
                             + (CertSource.IsSelfSigned(got) ? "這張自簽憑證讓 Windows 走了較短的路徑，請在 certlm.msc 將它移到「沒有信任的憑證」。" : "請在 certlm.msc 移除這張舊憑證。")
                             + "目前的鏈：" + path);
                 }
-                log.Info(e.B.Key + "：驗證通過，IIS 會送出完整憑證鏈(伺服器憑證 + " + e.Inter.Count + " 張中繼憑證)：" + path);
+                log.Info(e.Binding.Key + "：驗證通過，IIS 會送出完整憑證鏈(伺服器憑證 + " + e.Inter.Count + " 張中繼憑證)：" + path);
                 // An untrusted chain is only a warning. The binding already sends the expected
                 // intermediates.
-                if (!trusted) log.Warn(e.B.Key + "：Windows 判斷這條鏈未受信任(可能缺根憑證)，用戶端可能出現憑證警告");
+                if (!trusted) log.Warn(e.Binding.Key + "：Windows 判斷這條鏈未受信任(可能缺根憑證)，用戶端可能出現憑證警告");
             }
         }
 

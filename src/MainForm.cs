@@ -327,7 +327,7 @@ namespace GarlaZa
 			var msg = new StringBuilder("即將更新以下憑證繫結：\n\n");
 			foreach (var x in doing)
 			{
-				msg.Append("・").Append(x.B.Key).Append("(").Append(x.Label).Append(")\n");
+				msg.Append("・").Append(x.Binding.Key).Append("(").Append(x.Label).Append(")\n");
 				if (x.HashChange)
 					msg.Append("    憑證 ").Append(CertSource.Cn(x.Current)).Append("：到期 ")
 						.Append(CertSource.Date(x.Current.NotAfter)).Append(" → ").Append(CertSource.Date(x.NewCert.NotAfter)).Append("\n");
@@ -452,7 +452,7 @@ namespace GarlaZa
 				else if (e.NewCert == null) state = "— " + e.Note;
 				else state = "√ " + e.Note + "，新到期日 " + CertSource.Date(e.NewCert.NotAfter);
 				int row = grid.Rows.Add(e.Ready && e.Selected,
-					e.B.Key, e.Label,
+					e.Binding.Key, e.Label,
 					e.Current == null ? "" : CertSource.Cn(e.Current),
 					e.Current == null ? "" : CertSource.Date(e.Current.NotAfter),
 					state);
