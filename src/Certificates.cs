@@ -595,7 +595,7 @@ namespace GarlaZa
             return r;
         }
 
-        static bool BytesEqual(this byte[] a, byte[] b)
+        static bool BytesEqual(byte[] a, byte[] b)
         {
             if (a.Length != b.Length) return false;
             for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;

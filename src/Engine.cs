@@ -264,7 +264,7 @@ namespace GarlaZa
                 foreach (var e in targets.Where(x => x.HashChange))
                 {
                     if (CertStore.PrivateKeyUsable(e.Binding.StoreName, e.NewCert.Thumbprint)) continue;
-                    var label = CertSource.Cn(e.NewCert) + " (到期 " + e.NewCert.NotAfter.ToString("yyyy/MM/dd") + ")";
+                    var label = CertSource.Cn(e.NewCert) + " (到期 " + CertSource.Date(e.NewCert.NotAfter) + ")";
                     CertStore.AddWithKeyOf(e.Binding.StoreName, e.NewCert, e.Binding.Hash, label);
                     if (!CertStore.PrivateKeyUsable(e.Binding.StoreName, e.NewCert.Thumbprint))
                         throw new InvalidOperationException("新憑證加入後無法取用私鑰，未變更任何繫結(" + e.NewCert.Thumbprint + ")");

@@ -33,7 +33,7 @@ namespace GarlaZa
 		{
 			baseFont = new Font(PickFont(), 13f);
 			Font = baseFont;
-			Text = "MELVEDOR SSL 憑證鏈離線更新工具(IIS) — 本工具無連網功能";
+			Text = Title + " — 本工具無連網功能";
 			AutoScaleMode = AutoScaleMode.Dpi;
 			StartPosition = FormStartPosition.CenterScreen;
 			var wa = Screen.PrimaryScreen.WorkingArea;
