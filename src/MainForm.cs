@@ -181,7 +181,7 @@ namespace GarlaZa
 			t.SetColumnSpan(grid, 3);
 			t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 			// Row 0 (heading and status) sizes to content. Row 1 holds the grid at a fixed 230 px,
-			// which matches its minimum height.
+			// just above its 220 px minimum height.
 			t.RowStyles.Add(new RowStyle(SizeType.Absolute, 230f));
 
 			var urlBar = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
